@@ -74,7 +74,8 @@ namespace ElroVia
             style = PickStyle();
             Log("style " + style);
             Size want = StyleWindow(style);
-            float dpi = DeviceDpi / 96f;
+            float dpi;
+            using (Graphics g = CreateGraphics()) dpi = g.DpiX / 96f;
             // Style sizes are in 96 DPI units with a floor of 640 by 440; at 144 DPI a 700 by 480
             // style becomes 1050 by 720 pixels.
             ClientSize = new Size((int)(Math.Max(want.Width, 640) * dpi), (int)(Math.Max(want.Height, 440) * dpi));
