@@ -38,6 +38,7 @@ namespace ElroVia
         bool finished;
         bool canceled;
         bool noLaunch;
+        bool hadFiles;
         public int ExitCode = 1;
         readonly HashSet<string> shotsTaken = new HashSet<string>();
 
@@ -387,6 +388,7 @@ namespace ElroVia
             if (installing) return;
             installing = true;
             started = DateTime.UtcNow;
+            hadFiles = Directory.Exists(installDir) && Directory.GetFileSystemEntries(installDir).Length > 0;
             Log("install start " + installDir);
             ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(work, "payload.exe"), "/S /D=" + installDir) { UseShellExecute = false, CreateNoWindow = true };
             try { proc = Process.Start(psi); }
@@ -491,9 +493,9 @@ namespace ElroVia
             {
                 // Give the engine a moment to release its files, then remove the install folder.
                 System.Threading.Thread.Sleep(800);
-                // The entire install folder is deleted, including anything that was there before
-                // an upgrade.
-                if (Directory.Exists(installDir)) Directory.Delete(installDir, true);
+                // Only a folder that the install made is deleted; one that already held files, as in
+                // an upgrade, is left as it is.
+                if (!hadFiles && Directory.Exists(installDir)) Directory.Delete(installDir, true);
             }
             catch { }
             // Exit code 2 marks a cancel, distinct from 0 for success and 1 for failure.

@@ -151,6 +151,23 @@ namespace ElroVia.Tests
         }
 
         [Fact]
+        public void CancellingAnUpgradeKeepsTheEarlierInstall()
+        {
+            using (var run = new SetupRun())
+            {
+                string dir = Directory.CreateDirectory(Path.Combine(run.Root, "Branorio")).FullName;
+                File.WriteAllText(Path.Combine(dir, "Branorio.exe"), "earlier");
+                run.Start().Install(dir);
+                while (Convert.ToDouble(run.WaitFor("progress")["percent"]) == 0) { }
+                // Close while installing goes through cancel.
+                run.Send("{\"type\":\"close\"}");
+                Assert.Equal(2, run.Exit());
+                AssertPayloadEnded(run);
+                Assert.Equal("earlier", File.ReadAllText(Path.Combine(dir, "Branorio.exe")));
+            }
+        }
+
+        [Fact]
         public void AutoLaunchStartsTheInstalledProduct()
         {
             using (var run = new SetupRun())
