@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace ElroVia
@@ -87,12 +88,20 @@ namespace ElroVia
             if (!File.Exists(eng)) return 1;
             var psi = new ProcessStartInfo(eng);
             psi.UseShellExecute = true;
-            // Arguments are rejoined with single spaces and no quoting, so an argument containing
-            // spaces splits into several for the payload.
-            if (args != null && args.Length > 0) psi.Arguments = string.Join(" ", args);
+            // Each argument is quoted as the Windows command line parser reads it back, so an
+            // argument containing spaces reaches the payload whole.
+            if (args != null && args.Length > 0) psi.Arguments = string.Join(" ", Array.ConvertAll(args, Quote));
             var p = Process.Start(psi);
             p.WaitForExit();
             return p.ExitCode;
+        }
+
+        // Backslashes are doubled where they stand before a quote or the closing quote, as the parser
+        // halves them there.
+        static string Quote(string a)
+        {
+            if (a.Length > 0 && a.IndexOfAny(new[] { ' ', '\t', '"' }) < 0) return a;
+            return "\"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

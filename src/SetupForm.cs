@@ -23,6 +23,9 @@ namespace ElroVia
         WebView2 wv;
         Process proc;
         System.Windows.Forms.Timer timer;
+        // Held in a static field, so the collector cannot drop the backup exit timer before it fires,
+        // even once the form itself is gone.
+        static System.Threading.Timer exitTimer;
         string style;
         string installDir;
         string exePath;
@@ -394,9 +397,11 @@ namespace ElroVia
             try { proc = Process.Start(psi); }
             catch (System.ComponentModel.Win32Exception)
             {
-                // If a plain start is refused, the payload is retried elevated through the shell.
+                // If a plain start is refused, the payload is retried elevated through the shell; if
+                // that is refused too, as when the prompt is declined, setup ends in the error view.
                 psi = new ProcessStartInfo(Path.Combine(work, "payload.exe"), "/S /D=" + installDir) { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden };
-                proc = Process.Start(psi);
+                try { proc = Process.Start(psi); }
+                catch (System.ComponentModel.Win32Exception ex) { Fail("Setup could not start (" + ex.Message + ")."); return; }
             }
             timer = new System.Windows.Forms.Timer { Interval = string.IsNullOrEmpty(shotDir) ? 60 : 40 };
             timer.Tick += delegate { Tick(); };
@@ -517,7 +522,7 @@ namespace ElroVia
             Close();
             // The backup timer ends the process after 1.5 seconds if the message loop does not
             // finish.
-            new System.Threading.Timer(delegate { Environment.Exit(0); }, null, 1500, System.Threading.Timeout.Infinite);
+            exitTimer = new System.Threading.Timer(delegate { Environment.Exit(0); }, null, 1500, System.Threading.Timeout.Infinite);
             Application.Exit();
         }
 

@@ -38,6 +38,10 @@ namespace ElroVia.Tests
                 Assert.True(File.Exists(Path.Combine(dir, "Branorio.exe")));
                 Assert.False(File.Exists(Path.Combine(run.Temp, "elrovia-error.txt")));
                 Assert.Empty(Directory.GetDirectories(run.Temp, "elrovia-*"));
+                // A quoted argument reaches the payload whole, its spaces kept.
+                string quoted = Path.Combine(run.Root, "two  spaces");
+                Assert.Equal(0, run.Start("/S \"/D=" + quoted + "\"", display: false).Exit());
+                Assert.True(File.Exists(Path.Combine(quoted, "Branorio.exe")));
             }
         }
 
@@ -303,6 +307,18 @@ namespace ElroVia.Tests
                 Assert.Equal("Setup could not finish (code 3).", last["message"]);
                 Assert.Equal(1, run.Exit());
                 Assert.True(IsPng(Path.Combine(shots, "paper-x-error.png")));
+            }
+            // A payload that can be started neither plainly nor elevated ends there as well.
+            using (var run = new SetupRun())
+            {
+                run.Env["ELROVIA_AUTOCLOSE"] = "1";
+                run.Start().Handshake();
+                File.Delete(Directory.GetFiles(run.Temp, "payload.exe", SearchOption.AllDirectories).Single());
+                run.Install(Path.Combine(run.Root, "Branorio"));
+                var last = run.WaitFor("progress");
+                Assert.Equal("error", last["view"]);
+                Assert.StartsWith("Setup could not start (", (string)last["message"]);
+                Assert.Equal(1, run.Exit());
             }
         }
 
