@@ -236,13 +236,13 @@ namespace ElroVia
                 case "styled":
                 {
                     Log("ui styled");
-                    var msgWziz = new Dictionary<string, object> {
+                    var wizard = new Dictionary<string, object> {
                         { "type", "wizard" }, { "dir", installDir }, { "lang", "en" },
                         { "brand", new Dictionary<string, object> { { "product", M("product") }, { "icon", BrandIcon() } } }
                     };
                     string auto = Environment.GetEnvironmentVariable("ELROVIA_AUTO");
-                    if (!string.IsNullOrEmpty(auto)) msgWziz["auto"] = new Dictionary<string, object> { { "lang", auto } };
-                    Post(msgWziz);
+                    if (!string.IsNullOrEmpty(auto)) wizard["auto"] = new Dictionary<string, object> { { "lang", auto } };
+                    Post(wizard);
                     break;
                 }
                 case "wizpage":
