@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ElroVia.Tests
 {
-    // One test a job of the setup (DESIGN.md), then the rules that the jobs rest on.
+    // One test for each thing the setup does, then the rules that those rest on.
     public class JobTests
     {
         static bool IsPng(string path)
@@ -243,7 +243,7 @@ namespace ElroVia.Tests
             }
         }
 
-        // Rules the jobs rest on.
+        // Rules the runs above rest on.
 
         [Fact]
         public void SilentSwitchesMatchWholeArgumentsInAnyCase()
